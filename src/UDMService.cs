@@ -2,10 +2,7 @@ using System;
 using System.Runtime.InteropServices;
 using System.Runtime.CompilerServices;
 using System.Threading;
-using PlatformDetectionWrapper;
 using ISBNHUBaseProvider;
-using HUHelper;
-using NetFwTypeLib;
 
 namespace UDMService
 {
@@ -197,6 +194,22 @@ namespace UDMService
 		{
 			Module1.SetEvent(h_WaitEvent);
 			return;
+		}
+
+		public unsafe void WaitForEventThd()
+		{
+			h_WaitEvent = Module1.CreateEventW(null, 0, 0, null);
+			EventThd = new Thread(new ThreadStart(WaitForEvent));
+			EventThd.Name = "WaitForEvent";
+			EventThd.Start();
+		}
+
+		private unsafe void WaitForEvent()
+		{
+			while (Module1.WaitForSingleObject(h_WaitEvent, uint.MaxValue) == 0 && !USBDevClass.m_bUnload)
+			{
+				raise_FireEvent(this, USBDevClass.m_EventType, USBDevClass.m_szEventID);
+			}
 		}
 
 		protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)

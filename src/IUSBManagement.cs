@@ -1,0 +1,9 @@
+namespace ISBNHUBaseProvider
+{
+	public interface IUSBManagement
+	{
+		bool IsProviderAvailable();
+
+		bool IsUSBMonitorConfigured();
+	}
+}
