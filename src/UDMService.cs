@@ -183,10 +183,11 @@ namespace UDMService
 		private unsafe void CloseWaitEvent()
 		{
 			// h_WaitEvent is static, so closing it here affects every USBEvent instance, and each
-			// constructor resets it to null.
+			// constructor resets it to null; so does a close, so that it is not closed twice.
 			if (h_WaitEvent != null)
 			{
 				Module1.CloseHandle(h_WaitEvent);
+				h_WaitEvent = null;
 			}
 		}
 		

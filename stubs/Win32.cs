@@ -42,6 +42,10 @@ internal static unsafe class Module1
 
 	public static int SetEvent(void* h)
 	{
+		if (h == null)
+		{
+			return 0;
+		}
 		Target<AutoResetEvent>(h).Set();
 		return 1;
 	}
