@@ -55,8 +55,7 @@ namespace UDMService
 		[return: MarshalAs(UnmanagedType.U1)]
 		public virtual bool IsProviderAvailable()
 		{
-			bool result = true;
-			return result;
+			return true;
 		}
 
 		[return: MarshalAs(UnmanagedType.U1)]
@@ -72,16 +71,14 @@ namespace UDMService
 			{
 				configured = false;
 			}
-			bool result = configured;
-			return result;
+			return configured;
 		}
 
 		public void ScanUSBDevicesThd()
 		{
-			Thread thread = null;
 			// A new foreground thread is started on every call, and it keeps the process alive
 			// until ScanUSBDevices returns.
-			thread = new Thread(new ThreadStart(ScanUSBDevices));
+			Thread thread = new Thread(new ThreadStart(ScanUSBDevices));
 			thread.Name = "ScanUSBDevices";
 			thread.Start();
 		}
@@ -113,8 +110,7 @@ namespace UDMService
 
 		private void CheckForGameDeviceThd()
 		{
-			Thread thread = null;
-			thread = new Thread(new ThreadStart(CheckForGameDevice));
+			Thread thread = new Thread(new ThreadStart(CheckForGameDevice));
 			thread.Name = "CheckForGameDeviceThd";
 			thread.Start();
 		}
@@ -165,10 +161,9 @@ namespace UDMService
 		[SpecialName]
 		protected void raise_FireEvent(USBEvent value0, uint value1, string value2)
 		{
-			USBEventNotification uSBEventNotification = null;
 			// A local copy keeps a handler removed on another thread, between the null check and
 			// the call, from causing a null invocation.
-			uSBEventNotification = fireEventHandlers;
+			USBEventNotification uSBEventNotification = fireEventHandlers;
 			if (uSBEventNotification != null)
 			{
 				uSBEventNotification(value0, value1, value2);
