@@ -159,14 +159,14 @@ namespace UDMService
 		private static unsafe void* h_WaitEvent;
 
 		[SpecialName]
-		protected void raise_FireEvent(USBEvent value0, uint value1, string value2)
+		protected void raise_FireEvent(USBEvent m, uint e, string szID)
 		{
 			// A local copy keeps a handler removed on another thread, between the null check and
 			// the call, from causing a null invocation.
-			USBEventNotification uSBEventNotification = fireEventHandlers;
-			if (uSBEventNotification != null)
+			USBEventNotification handlers = fireEventHandlers;
+			if (handlers != null)
 			{
-				uSBEventNotification(value0, value1, value2);
+				handlers(m, e, szID);
 			}
 		}
 
